@@ -10,7 +10,7 @@ using System.Windows.Forms;
 class InstallForm : Form
 {
     const int Port = 47613;
-    public static string AppPath = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "魔核.exe");
+    public static string AppPath = Path.Combine(Application.StartupPath, "魔核.exe");
     public string Shot;
     string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Spell 工作台");
     bool preview;
@@ -23,6 +23,7 @@ class InstallForm : Form
         Text = "Spell 工作台 安装";
         Controls.Add(label);
         Controls.Add(button);
+        AcceptButton = button;
         button.Click += (s, e) => Install();
         StartPreview(upgrade == null ? "install" : "upgrade");
         if (upgrade != null && !preview)
@@ -54,7 +55,6 @@ class InstallForm : Form
         bool up = phase == "upgrade";
         label.Text = up ? "正在升级，请稍候……" : "将安装到：" + dir;
         button.Visible = !up;
-        AcceptButton = up ? null : button;
     }
 
     /// 窗口上屏后截图并关闭。
